@@ -102,10 +102,9 @@ namespace IconAnyFolder {
                     break;
             }
             // Recursive
-            if (!bRecursive) return true;
             // go into subfolders and then check all files within
-            // iterate through each subdirectory
-            DirectoryInfo[] subDirects = dir.GetDirectories();
+            // iterate through each subdirectory; without recursion there are none to walk
+            DirectoryInfo[] subDirects = bRecursive ? dir.GetDirectories() : new DirectoryInfo[0];
             // Subfolders are handled before their parent is written. A parent that found no icon
             // of its own takes the one a subfolder left in _foundIcon.
             foreach (DirectoryInfo subDirect in subDirects) {
@@ -122,8 +121,7 @@ namespace IconAnyFolder {
                 // its start.
                 _foundIcon = foundContents;
             }
-            // This is false when no icon was set, even though the subfolders were processed. The
-            // non-recursive path returns true earlier.
+            // This is false when no icon was set, even though the subfolders were processed.
             return bRet;
         }
 
