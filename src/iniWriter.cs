@@ -19,8 +19,7 @@ namespace IconAnyFolder {
         // the key's value, or "" when the file, the section or the key is missing
         public string ReadValue(string section, string key) {
             List<string> lines = readLines();
-            int end;
-            int at = findKey(lines, section, key, out end);
+            int at = findKey(lines, section, key, out _);
             if (at < 0) return "";
             return lines[at].Substring(lines[at].IndexOf('=') + 1).Trim();
         }
@@ -45,8 +44,7 @@ namespace IconAnyFolder {
         // removes the key's line; a missing file stays missing
         public void RemoveValue(string section, string key) {
             List<string> lines = readLines();
-            int end;
-            int at = findKey(lines, section, key, out end);
+            int at = findKey(lines, section, key, out _);
             if (at < 0) return;
             lines.RemoveAt(at);
             writeLines(lines);

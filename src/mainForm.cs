@@ -40,7 +40,7 @@ namespace IconAnyFolder {
             // handlers
             browseButton.Click += browseClick;
             goButton.Click += goClick;
-            _control.contolLog += controlLog;
+            _control.contolLog += (source, line) => log(line);
         }
         #endregion constructors
 
@@ -61,10 +61,6 @@ namespace IconAnyFolder {
             _control.mode = (modes)modeBox.SelectedItem;
             _control.processFolder(recursiveBox.Checked);
             countLabel.Text = "Count: " + _control.inifiles;
-        }
-
-        private void controlLog(control source, string line) {
-            log(line);
         }
 
         private void log(string line) {
