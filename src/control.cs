@@ -176,7 +176,9 @@ namespace IconAnyFolder {
         // craft tghe desktop.ini file for a given folder
         private bool setIcon(DirectoryInfo dir, string icon) {
             char[] sep = { ',' };
-            string[] icoParts = icon.Split(sep);
+            // the index follows the last comma, so a comma in the path stays in the path
+            int comma = icon.LastIndexOfAny(sep);
+            string[] icoParts = { icon.Substring(0, comma), icon.Substring(comma + 1) };
             // output filename
             string iniFile = dir.FullName + "\\Desktop.ini";
             // no output if there is no path, if the file is not there of is not .ico
@@ -200,7 +202,8 @@ namespace IconAnyFolder {
             sContent = iw.ReadValue(section, "IconIndex");
             if (sContent.Length > 0) iw.WriteValue(section, "IconIndex.bak", sContent);
             iw.WriteValue(section, "IconIndex", icoParts[1]);
-            CompleteIconSetup(iniFile, dir.FullName);
+            // without the attributes the icon never takes effect, so that is no success
+            if (!CompleteIconSetup(iniFile, dir.FullName)) return false;
 
             contolLog(this, "Set icon as " + icon);
 
@@ -288,7 +291,7 @@ namespace IconAnyFolder {
             return ret;
         }
 
-        private void CompleteIconSetup(string filename, string dirname) {
+        private bool CompleteIconSetup(string filename, string dirname) {
             // perform finishing steps for enabling the folder icons to both:
             // 1. Directory  - directory with icon content
             // 2. ini file   - ini file to configure directory
@@ -302,10 +305,11 @@ namespace IconAnyFolder {
                 // recalculate icon cache stuff once completed
                 refreshIconCache(filename, dirname);
                 // This counts only setups that got through the attribute steps. When any step
-                // throws, the catch swallows it and the count stays unchanged.
+                // throws, the count stays unchanged and false is returned.
                 _inifiles++;
+                return true;
             } catch {
-                // this is fine
+                return false;
             }
         }
 
