@@ -69,12 +69,10 @@ namespace IconAnyFolder {
             // The counter is reset for each run, so inifiles reports only the latest walk.
             _inifiles = 0;
             if (!pathExists()) return false;
-            bool bRet;
             // set a starting directory
             DirectoryInfo dir = new DirectoryInfo(_startPath);
             // this will recursively go through all the subfolders
-            bRet = processFolders(dir, bRecursive);
-            return bRet;
+            return processFolders(dir, bRecursive);
         }
 
         // from a start path, process file from top folder, recursively or just current folder
@@ -285,7 +283,7 @@ namespace IconAnyFolder {
         private bool IsNumeric(object value) {
             bool ret = false;
             try {
-                int i = Convert.ToInt32(value);
+                Convert.ToInt32(value);
                 ret = true;
             } catch { }
             return ret;
