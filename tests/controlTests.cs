@@ -5,13 +5,13 @@ using System.Linq;
 using Xunit;
 
 namespace IconAnyFolder.Tests {
-    // each job through control as the main window drives it, on a folder tree made here
-    public class jobTests : IDisposable {
+    // each mode through control as the main window drives it, on a folder tree made here
+    public class controlTests : IDisposable {
         private static readonly byte[] icon = { 0, 0, 1, 0, 1, 0 };
         private string _root = Path.Combine(Path.GetTempPath(), "iconTests" + Guid.NewGuid().ToString("N"));
         private List<string> _log = new List<string>();
 
-        public jobTests() {
+        public controlTests() {
             Directory.CreateDirectory(_root);
         }
 
